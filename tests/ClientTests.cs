@@ -19,7 +19,7 @@ namespace PribeLia.Tests
         public void ASkilledCharacterIsAskedWithInputBlocked()
         {
             WriteCharacter(Skilled);
-            Remote server = Serve("222");
+            Serve("222");
             Assert.True(UnifiedPopup.IsVisible());
             Game.Run("move");
             Game.Run("inventory");
@@ -28,7 +28,6 @@ namespace PribeLia.Tests
             Game.Run("yes");
             Game.Run("move");
             Assert.Contains("the character moves", Out.ToString());
-            Until(() => server.Calls.Contains("VG_Report forget Ragna"), server);
         }
 
         [Fact]

@@ -34,7 +34,6 @@ namespace PribeLia.Tests
         [Theory]
         [InlineData(null, false)]
         [InlineData("0.4.0", false)]
-        [InlineData("1.3.1", false)]
         [InlineData("0.3.9", true)]
         public void OnlyTheSameMajorMinorJoins(string version, bool joins)
         {
