@@ -88,18 +88,23 @@ public class Game : MonoBehaviour
     {
         line = line.Trim();
         if (line.Length == 0) return;
-        Player player = Player.m_localPlayer;
-        if (!m_server && (line == "yes" || line == "no")) UnifiedPopup.Press(line == "yes");
-        else if (!m_server && line == "inventory")
+        if (m_server) { Console.instance.TryRunCommand(line); return; }
+        switch (line)
         {
-            m_inventoryGui.m_visible = false;
-            m_inventoryGui.Show();
-            if (!m_inventoryGui.m_visible) System.Console.WriteLine("the inventory does not open");
+            case "yes":
+            case "no": UnifiedPopup.Press(line == "yes"); break;
+            case "inventory":
+                m_inventoryGui.m_visible = false;
+                m_inventoryGui.Show();
+                if (!m_inventoryGui.m_visible) System.Console.WriteLine("the inventory does not open");
+                break;
+            case "move":
+                Player player = Player.m_localPlayer;
+                System.Console.WriteLine(player == null ? "no character" : player.TakeInput() ? "the character moves" : "the character does not move");
+                break;
+            case "quit": Logout(true, true); break;
+            default: Console.instance.TryRunCommand(line); break;
         }
-        else if (!m_server && line == "move")
-            System.Console.WriteLine(player == null ? "no character" : player.TakeInput() ? "the character moves" : "the character does not move");
-        else if (!m_server && line == "quit") Logout(true, true);
-        else Console.instance.TryRunCommand(line);
     }
 
     internal void SpawnPlayer()
