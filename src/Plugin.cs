@@ -174,7 +174,7 @@ namespace PribeLia
         private void Server_Hello(ZRpc rpc, string version)
         {
             // When the gate is switched off, no client is marked as having said hello. Then
-            // Server_AllowPeerNote lets everyone in only because it reads the same switch.
+            // Server_AllowPeerInfo lets everyone in only because it reads the same switch.
             if (!_enabled.Value) return;
             string host = HostOf(rpc);
             // A client on a different major.minor line is not marked, so with RequireMod on it is
@@ -255,7 +255,7 @@ namespace PribeLia
 
         // Called as prefix on ZNet.RPC_PeerInfo. A player whose client never
         // said hello is refused with the game's version error.
-        internal static bool Server_AllowPeerNote(ZNet znet, ZRpc rpc)
+        internal static bool Server_AllowPeerInfo(ZNet znet, ZRpc rpc)
         {
             // Everyone is let in unless this is a dedicated server with both the gate and
             // RequireMod switched on.
@@ -579,9 +579,9 @@ namespace PribeLia
         [HarmonyPatch(typeof(ZNet), "RPC_PeerInfo")]
         [HarmonyPrefix]
         [HarmonyPriority(Priority.First)]
-        private static bool ZNet_RPC_PeerNote(ZNet __instance, ZRpc rpc)
+        private static bool ZNet_RPC_PeerInfo(ZNet __instance, ZRpc rpc)
         {
-            try { return Plugin.Server_AllowPeerNote(__instance, rpc); }
+            try { return Plugin.Server_AllowPeerInfo(__instance, rpc); }
             catch (Exception e) { Plugin.Warn("join check failed, player let in: " + e.Message); return true; }
         }
 
