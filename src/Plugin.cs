@@ -266,7 +266,7 @@ namespace PribeLia
             // connections and need no cleanup.
             if (s_hello.TryGetValue(rpc, out gated)) return true;
             Warn("refused " + HostOf(rpc) + ": joined without PribeLia " + PluginVersion + ".");
-            rpc.Invoke("Error", new object[] { 3 }); // ConnectionStatus.ErrorVersion
+            rpc.Invoke("Error", new object[] { (int)ZNet.ConnectionStatus.ErrorVersion });
             return false;
         }
 

@@ -15,6 +15,8 @@ using UnityEngine;
 
 public class ZNet : MonoBehaviour
 {
+    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion }
+
     public static ZNet instance;
     private readonly bool m_isServer, m_isDedicated;
     internal readonly List<string> m_adminList = new List<string>();
@@ -66,7 +68,7 @@ public class ZNet : MonoBehaviour
 
     private void RPC_Error(ZRpc rpc, int status)
     {
-        System.Console.WriteLine("the server refused the connection: error " + status + (status == 3 ? " (incompatible version)" : ""));
+        System.Console.WriteLine("the server refused the connection: error " + status + (status == (int)ConnectionStatus.ErrorVersion ? " (incompatible version)" : ""));
         rpc.GetSocket().Close();
     }
 
