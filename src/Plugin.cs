@@ -168,8 +168,8 @@ namespace PribeLia
             try { return rpc.GetSocket().GetHostName() ?? string.Empty; } catch { return string.Empty; }
         }
 
-        private readonly static System.Runtime.CompilerServices.ConditionalWeakTable<ZRpc, object> s_hello =
-            new System.Runtime.CompilerServices.ConditionalWeakTable<ZRpc, object>();
+        private readonly static ConditionalWeakTable<ZRpc, object> s_hello =
+            new ConditionalWeakTable<ZRpc, object>();
 
         private void Server_Hello(ZRpc rpc, string version)
         {
@@ -184,10 +184,9 @@ namespace PribeLia
                 Warn("player " + host + " has gate version '" + Rules.LogSafe(version) + "', server has " + PluginVersion + ".");
                 return;
             }
-            object marker;
             // The marker is stored before the exemption and season checks. An exempt player, or
             // one on a world with no season, is still let through the join check.
-            if (!s_hello.TryGetValue(rpc, out marker)) s_hello.Add(rpc, new object());
+            if (!s_hello.TryGetValue(rpc, out _)) s_hello.Add(rpc, new object());
             // The host is compared as one whole token against the list. For example, "7656" does
             // not match "76561".
             if (Rules.Ids(_exempt.Value).Contains(host))
@@ -261,10 +260,9 @@ namespace PribeLia
             // RequireMod switched on.
             if (Instance == null || !znet.IsServer() || !znet.IsDedicated()
                 || !Instance._enabled.Value || !Instance._requireMod.Value) return true;
-            object gated;
             // The table is keyed on the rpc and holds it weakly, so markers go away with closed
             // connections and need no cleanup.
-            if (s_hello.TryGetValue(rpc, out gated)) return true;
+            if (s_hello.TryGetValue(rpc, out _)) return true;
             Warn("refused " + HostOf(rpc) + ": joined without PribeLia " + PluginVersion + ".");
             rpc.Invoke("Error", new object[] { (int)ZNet.ConnectionStatus.ErrorVersion });
             return false;
@@ -467,8 +465,7 @@ namespace PribeLia
             object v = f != null ? f.GetValue(p) : null;
             // This throws unless the field exists, is not null and has a public Clear() that takes
             // no arguments.
-            if (v == null || !(v is System.Collections.ICollection) && v.GetType().GetMethod("Clear", Type.EmptyTypes) == null
-                || v.GetType().GetMethod("Clear", Type.EmptyTypes) == null)
+            if (v == null || v.GetType().GetMethod("Clear", Type.EmptyTypes) == null)
                 throw new MissingFieldException("Player." + field);
             return v;
         }
@@ -511,7 +508,7 @@ namespace PribeLia
             // on its next join.
             p.m_customData[Rules.MarkerKey] = s_season;
 
-            ((Character)p).Message(MessageHud.MessageType.Center, "You enter Draravo season " + s_season + " with empty hands.");
+            p.Message(MessageHud.MessageType.Center, "You enter Draravo season " + s_season + " with empty hands.");
             Note("gate applied (" + kind + "): " + items + " item stacks removed, " + capped + " skills lowered to " + s_cap + ", " + nemesis + ".");
             Report("reset", p.GetPlayerName() + ", " + kind + ", " + items + " item stacks removed, " +
                 capped + " skills lowered to " + s_cap + ", " + nemesis);

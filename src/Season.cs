@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.Reflection;
-using BepInEx.Configuration;
 using HarmonyLib;
-using UnityEngine;
 
 namespace PribeLia
 {
