@@ -536,13 +536,13 @@ namespace PribeLia
                 Type nem = AccessTools.TypeByName("StarLevelSystem.modules.NemesisSystem.NemesisSystem");
                 if (nem != null)
                 {
-                    FieldInfo src = AccessTools.Field(nem, "PlayerScore");
-                    if (src != null)
+                    FieldInfo score = AccessTools.Field(nem, "PlayerScore");
+                    if (score != null)
                     {
-                        Type st = AccessTools.TypeByName("StarLevelSystem.common.DataObjects+ScoreData");
+                        Type scoreType = AccessTools.TypeByName("StarLevelSystem.common.DataObjects+ScoreData");
                         // The static score object is replaced with a fresh default instance, or
                         // with null if that type cannot be found.
-                        src.SetValue(null, st != null ? Activator.CreateInstance(st) : null);
+                        score.SetValue(null, scoreType != null ? Activator.CreateInstance(scoreType) : null);
                     }
                     FieldInfo cached = AccessTools.Field(nem, "CachedPlayerScore");
                     // Only written when the field really is a float, so SetValue cannot fail on a
